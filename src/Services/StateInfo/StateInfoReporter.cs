@@ -10,7 +10,6 @@ using Resto.Front.Api.ZatcaCashRegSA.DAL;
 using Resto.Front.Api.ZatcaCashRegSA.Extensions;
 using Resto.Front.Api.ZatcaCashRegSA.Lifecycle;
 using Resto.Front.Api.ZatcaCashRegSA.Services.EncriptionManagement;
-using Resto.Front.Api.ZatcaCashRegSA.Services.ESCWrappers;
 using Resto.Front.Api.ZatcaCashRegSA.Services.SettingsHangling;
 using Resto.Front.Api.ZatcaCashRegSA.Services.TalrodexEInvoice;
 using Resto.Front.Api.ZatcaCashRegSA.Services.TalrodexEInvoice.DTO;

@@ -1,0 +1,7 @@
+namespace Resto.Front.Api.ZatcaCashRegSA.Services.StateInfo
+{
+    public interface IStateInfoReporter
+    {
+        void AddNetworkError();
+    }
+}
