@@ -51,7 +51,7 @@ namespace ZatcaCashRegSA.Tests
 
             Assert.Equal("", Check());
 
-            services.Hosted<Resto.Front.Api.ZatcaCashRegSA.Processors.ZatcaChequeTaskProcessor>().Print(Env.Cheque());
+            services.Hosted<ZatcaChequeTaskProcessor>().Print(Env.Cheque());
             settings.QueueLengthThreshold = 0;
             settings.FailedOrdersThreshold = 1;
             settings.FailedOrdersWindowMin = -1;
