@@ -22,13 +22,14 @@ namespace Servers
     {
         public const string ReportingPath = "/e-invoicing/core/invoices/reporting/single";
         private readonly ConcurrentDictionary<string, string> _invoices = new ConcurrentDictionary<string, string>();
+        private readonly ConcurrentDictionary<string, bool> _hashes = new ConcurrentDictionary<string, bool>();
         private readonly ConcurrentDictionary<string, JObject> _orders = new ConcurrentDictionary<string, JObject>();
         private readonly ConcurrentDictionary<string, string> _qrCodes = new ConcurrentDictionary<string, string>();
         private readonly ConcurrentDictionary<string, JObject> _terminals = new ConcurrentDictionary<string, JObject>();
         private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
         private readonly List<HttpListener> _listeners = new List<HttpListener>();
 
-        /// <summary>Signed invoice XML text of every reported invoice, by UUID.</summary>
+        /// <summary>Signed invoice XML text of the last reported invoice of each UUID.</summary>
         public IReadOnlyDictionary<string, string> ReportedInvoices => _invoices;
         /// <summary>Last order record of each bulk orders POST, by external_id.</summary>
         public IReadOnlyDictionary<string, JObject> Orders => _orders;
@@ -137,17 +138,10 @@ namespace Servers
                 if (hash != (string)json["invoiceHash"])
                     errors.Add($"The invoice hash {hash} does not match the request invoiceHash {json["invoiceHash"]}.");
 
-                // Payable = lines with VAT, adjusted by document allowances (-) and charges (+) with their VAT.
+                // Payable = the sum of the lines with VAT.
                 var expected = root.SelectNodes("cac:InvoiceLine/cac:TaxTotal/cbc:RoundingAmount", nsmgr).Cast<XmlNode>().Sum(Number);
-                var adjustments = root.SelectNodes("cac:AllowanceCharge", nsmgr).Cast<XmlNode>().ToList();
-                foreach (var adjustment in adjustments)
-                {
-                    var gross = Number(adjustment.SelectSingleNode("cbc:Amount", nsmgr)) * (1 + Number(adjustment.SelectSingleNode("cac:TaxCategory/cbc:Percent", nsmgr)) / 100);
-                    expected += adjustment.SelectSingleNode("cbc:ChargeIndicator", nsmgr)?.InnerText.Trim() == "true" ? gross : -gross;
-                }
-
                 var payable = Number(root.SelectSingleNode("cac:LegalMonetaryTotal/cbc:PayableAmount", nsmgr));
-                if (Math.Abs(payable - Math.Round(expected, 2, MidpointRounding.AwayFromZero)) > 0.01m * adjustments.Count)
+                if (payable != Math.Round(expected, 2, MidpointRounding.AwayFromZero))
                     errors.Add($"PayableAmount {payable:0.00} does not equal the sum of the lines with VAT {expected:0.00}.");
                 ZatcaSignClass.ValidateQr(invoice);
             }
@@ -158,8 +152,10 @@ namespace Servers
 
             if (errors.Any())
                 return (400, Answer("NOT_REPORTED", "ERROR", errors.ToArray()));
-            if (!_invoices.TryAdd(uuid, ((string)json["invoice"]).FromBase64()))
+            // Only the same invoice again is a duplicate; a refund's credit note comes under its sale's UUID.
+            if (!_hashes.TryAdd((string)json["invoiceHash"], true))
                 return (409, Answer("REPORTED", "ERROR", $"Invoice {uuid} was reported earlier"));
+            _invoices[uuid] = ((string)json["invoice"]).FromBase64();
             return (200, Answer("REPORTED", "PASS"));
         }
 

@@ -21,27 +21,32 @@ namespace ZatcaCashRegSA.Tests
             Regex.Match(invoice, @"<cbc:ID>PIH</cbc:ID>.*?<cbc:EmbeddedDocumentBinaryObject[^>]*>([^<]+)<", RegexOptions.Singleline).Groups[1].Value;
 
         [Fact]
-        public void Reported_CompletesTheOrders_KeepsThePihChain_SendsRecordsAndQr()
+        public void Reported_CompletesASaleAndItsRefund_KeepsThePihChain_SendsRecordsAndQr()
         {
             var services = Env.Services(configure: s => s.SaveXml = true);
             var processor = services.Hosted<ZatcaChequeTaskProcessor>();
             var store = services.Get<IZatcaStorage>();
-            var first = Env.Cheque();
-            var second = Env.Cheque();
-            processor.Print(first);
-            var qr = processor.Print(second);
+            var sale = Env.Cheque();
+            var refund = Env.Cheque();
+            refund.OrderId = sale.OrderId;
+            refund.IsRefund = true;
+            var id = sale.OrderId.ToString();
+            processor.Print(sale);
+            var qr = processor.Print(refund);
+            var reported = Env.Servers.Requests.Count(r => r.EndsWith("single -> 200"));
 
             services.Hosted<BackgroundSender>().Pass();
 
+            Assert.Equal(reported + 2, Env.Servers.Requests.Count(r => r.EndsWith("single -> 200")));
             Assert.Equal(0, store.CountNotFinishedOrders());
-            var firstInvoice = new XmlDocument();
-            firstInvoice.LoadXml(Env.Servers.ReportedInvoices[first.OrderId.ToString()]);
-            Assert.Equal(ZatcaSignClass.NullPIH, Pih(firstInvoice.OuterXml));
-            Assert.Equal(ZatcaSignClass.ValidateHash(firstInvoice), Pih(Env.Servers.ReportedInvoices[second.OrderId.ToString()]));
-            Assert.True(File.Exists(store.InvoiceFileName(first)));
-            Assert.Equal("success", (string)Env.Servers.Orders[second.OrderId.ToString()]["status"]);
+            var saleInvoice = new XmlDocument();
+            saleInvoice.Load(store.InvoiceFileName(sale));
+            Assert.Equal(ZatcaSignClass.NullPIH, Pih(saleInvoice.OuterXml));
+            Assert.Equal(ZatcaSignClass.ValidateHash(saleInvoice), Pih(Env.Servers.ReportedInvoices[id]));
+            Assert.True(File.Exists(store.InvoiceFileName(refund)));
+            Assert.Equal("success", (string)Env.Servers.Orders[id]["status"]);
             Assert.Equal(0, store.CountNotSendedEInvoices());
-            Assert.Equal(qr, Env.Servers.QrCodes[second.OrderId.ToString()]);
+            Assert.Equal(qr, Env.Servers.QrCodes[id]);
             Assert.Empty(store.GetNotSendedQrCodes());
         }
 
@@ -49,17 +54,28 @@ namespace ZatcaCashRegSA.Tests
         public void ReportedEarlier_CountsAsSuccess()
         {
             var services = Env.Services();
-            var processor = services.Hosted<ZatcaChequeTaskProcessor>();
-            var cheque = Env.Cheque();
-            processor.Print(cheque);
-            processor.Print(cheque);
+            var store = services.Get<IZatcaStorage>();
+            var sender = services.Hosted<BackgroundSender>();
+            services.Hosted<ZatcaChequeTaskProcessor>().Print(Env.Cheque());
+            var queued = store.GetNotFinishedOrders().Single();
+            sender.Pass();
+
+            // The reported order is queued again, as when ZATCA's answer was lost.
+            using (var db = new PluginDbContext())
+            {
+                var order = db.Orders.Find(queued.Id);
+                order.Completed = false;
+                order.ChequeTask = queued.ChequeTask;
+                order.Data = queued.Data;
+                db.SaveChanges();
+            }
             var conflicts = Env.Servers.Requests.Count(r => r.EndsWith("-> 409"));
 
-            services.Hosted<BackgroundSender>().Pass();
+            sender.Pass();
 
             Assert.Equal(conflicts + 1, Env.Servers.Requests.Count(r => r.EndsWith("-> 409")));
-            Assert.Equal(0, services.Get<IZatcaStorage>().CountNotFinishedOrders());
-            Assert.Equal(0, services.Get<IZatcaStorage>().CountNotSendedEInvoices());
+            Assert.Equal(0, store.CountNotFinishedOrders());
+            Assert.Equal(0, store.CountNotSendedEInvoices());
         }
 
         [Fact]
