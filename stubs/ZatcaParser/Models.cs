@@ -28,12 +28,12 @@ namespace ZatcaParser
         public string CityName { get; set; }
         public string PostalZone { get; set; }
         public string CountryCode { get; set; }
-        public string EgsSerialNumber { get; set; }
     }
 
     /// <summary>
-    /// One invoice line. ResultSum and Price are gross (VAT included) after line discounts; the
-    /// Netto and Net values are without VAT. TaxItemKey is the ZATCA tax category (S, Z, E, O).
+    /// One invoice line. ResultSum is gross (VAT included) after line discounts, Price the gross unit
+    /// price before them; the Netto and Net values are without VAT. TaxItemKey is the ZATCA tax
+    /// category (S, Z, E, O).
     /// </summary>
     public class ZatcaInvoiceLine
     {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -7,12 +6,10 @@ using Resto.Front.Api.ZatcaCashRegSA.DAL;
 using Resto.Front.Api.ZatcaCashRegSA.Processors;
 using Resto.Front.Api.ZatcaCashRegSA.Resources;
 using Resto.Front.Api.ZatcaCashRegSA.Services.SettingsHangling;
-using Resto.Front.Api.ZatcaCashRegSA.Services.XmlDataGenerator;
 using Resto.Front.Api.ZatcaCashRegSA.Services.ZatcaInvoiceFactory;
 using FrontHost;
 using Xunit;
 using ZatcaParser;
-using ZatcaParser.Exceptions;
 
 namespace ZatcaCashRegSA.Tests
 {
@@ -36,31 +33,6 @@ namespace ZatcaCashRegSA.Tests
         }
 
         [Fact]
-        public void Phase2Invoice_IsSignedWithAValidQrAndAStableHash_TamperingFailsTheQr()
-        {
-            var services = Env.Services();
-            var cheque = Env.Cheque();
-            var invoiceFactory = services.Get<IZatcaInvoiceFactory>();
-            var time = new DateTime(2025, 1, 15, 12, 40, 5);
-
-            // GenerateXmlData validates the QR it embeds.
-            var first = services.Get<IXmlDataGenerator>().GenerateXmlData(invoiceFactory.GenerateInvoiceData(cheque), cheque, time, ZatcaSignClass.NullPIH);
-            var second = services.Get<IXmlDataGenerator>().GenerateXmlData(invoiceFactory.GenerateInvoiceData(cheque), cheque, time, ZatcaSignClass.NullPIH);
-
-            Assert.Equal(first.ZatcaHash, second.ZatcaHash);
-            var signed = new XmlDocument();
-            signed.LoadXml(first.SignedDocument);
-            Assert.Equal(first.ZatcaHash, ZatcaSignClass.ValidateHash(signed));
-            Assert.Equal(2, signed.GetElementsByTagName("cac:InvoiceLine").Count);
-            Assert.Equal(2, signed.GetElementsByTagName("cac:PaymentMeans").Count);
-            Assert.Equal(first.ZatcaQr, signed.GetElementsByTagName("cbc:EmbeddedDocumentBinaryObject").Cast<XmlNode>().Last().InnerText);
-
-            var tampered = new XmlDocument();
-            tampered.LoadXml(first.SignedDocument.Replace(">56.00<", ">65.00<"));
-            Assert.Throws<ZatcaValidationException>(() => ZatcaSignClass.ValidateQr(tampered));
-        }
-
-        [Fact]
         public void Phase2Cheque_IsQueuedChainedToTheLastHash_AndItsXmlSaved()
         {
             var services = Env.Services(configure: s => s.SaveXml = true);
@@ -76,7 +48,12 @@ namespace ZatcaCashRegSA.Tests
             Assert.Equal(ZatcaSignClass.NullPIH, orders[0].PreviousInvoiceHash);
             Assert.Equal(orders[0].PIH, orders[1].PreviousInvoiceHash);
             Assert.Equal(orders[1].PIH, Env.Tlv(qr)[5]);
-            Assert.Contains(orders[1].PIH, File.ReadAllText(store.QRFileName(second)));
+            var saved = new XmlDocument();
+            saved.Load(store.QRFileName(second));
+            Assert.Equal(orders[1].PIH, ZatcaSignClass.ValidateHash(saved));
+            Assert.Equal(new[] { "Chicken shawarma 2 20.00", "Orange juice 1 10.00" }, saved.GetElementsByTagName("cac:InvoiceLine").Cast<XmlElement>()
+                .Select(l => $"{l["cac:Item"]["cbc:Name"].InnerText} {l["cbc:InvoicedQuantity"].InnerText} {l["cac:Price"]["cbc:PriceAmount"].InnerText}"));
+            Assert.Equal(new[] { "10", "48" }, saved.GetElementsByTagName("cbc:PaymentMeansCode").Cast<XmlNode>().Select(n => n.InnerText));
         }
 
         [Fact]

@@ -31,8 +31,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.CommonConfig
                 CitySubdivisionName = _settingsService.CitySubdivisionName,
                 CityName = _settingsService.CityName,
                 PostalZone = _settingsService.PostalZone,
-                CountryCode = _settingsService.CountryCode,
-                EgsSerialNumber = _settingsService.EgsSerialNumber
+                CountryCode = _settingsService.CountryCode
             };
         }
     }

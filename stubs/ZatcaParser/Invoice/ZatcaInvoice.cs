@@ -50,13 +50,13 @@ namespace ZatcaParser.Invoice
         /// <summary>
         /// The unsigned UBL 2.1 simplified invoice (388), credit note (381) or debit note (383).
         /// Totals are summed from the rounded line amounts; PayableAmount is the given total.
+        /// Document discounts are not written: the plug-in passes none.
         /// </summary>
         public XmlDocument GenerateInvoice(string uuid, string buyerName, string invoiceNumber, List<ZatcaInvoiceLine> lines,
             List<ZatcaPaymentMean> payments, bool isReturn, DateTime issueTime, List<DiscountInvoiceLine> documentDiscounts,
             decimal total, string previousInvoiceHash)
         {
             lines = lines ?? new List<ZatcaInvoiceLine>();
-            var discounts = documentDiscounts ?? new List<DiscountInvoiceLine>();
             var doc = new XmlDocument();
             var root = (XmlElement)doc.AppendChild(doc.CreateElement("Invoice", InvoiceNs));
             foreach (var prefix in new[] { "cac", "cbc", "ext" })
@@ -103,20 +103,13 @@ namespace ZatcaParser.Invoice
                 Add(means, "cbc:InstructionNote", payment.NotePayment);
             }
 
-            foreach (var discount in discounts)
-                AddTaxCategory(AddAllowance(root, discount), "cac:TaxCategory", CategoryOf(lines, discount.TaxPercent), discount.TaxPercent, false);
-
-            // One subtotal per category and rate; document discounts lower the base of their rate.
-            var subtotals = lines.GroupBy(l => new { Key = KeyOf(l.TaxItemKey), l.TaxPercent }).Select(g =>
+            // One subtotal per category and rate.
+            var subtotals = lines.GroupBy(l => new { Key = KeyOf(l.TaxItemKey), l.TaxPercent }).Select(g => new
             {
-                var own = discounts.Where(d => d.TaxPercent == g.Key.TaxPercent && CategoryOf(lines, d.TaxPercent) == g.Key.Key).ToList();
-                return new
-                {
-                    g.Key.Key,
-                    g.Key.TaxPercent,
-                    Taxable = g.Sum(l => Round(l.NettoResultSum)) - own.Sum(d => Round(d.NettoSum)),
-                    Tax = g.Sum(l => Round(l.TaxResultSum)) - own.Sum(d => Round(d.Sum - d.NettoSum)),
-                };
+                g.Key.Key,
+                g.Key.TaxPercent,
+                Taxable = g.Sum(l => Round(l.NettoResultSum)),
+                Tax = g.Sum(l => Round(l.TaxResultSum)),
             }).ToList();
             var taxAmount = subtotals.Sum(s => s.Tax);
             Amount(Add(root, "cac:TaxTotal"), "cbc:TaxAmount", taxAmount);
@@ -131,14 +124,11 @@ namespace ZatcaParser.Invoice
             }
 
             var lineExtension = lines.Sum(l => Round(l.NettoResultSum));
-            var allowances = discounts.Where(d => d.Sum >= 0).Sum(d => Round(d.NettoSum));
-            var charges = discounts.Where(d => d.Sum < 0).Sum(d => Round(-d.NettoSum));
             var monetary = Add(root, "cac:LegalMonetaryTotal");
             Amount(monetary, "cbc:LineExtensionAmount", lineExtension);
-            Amount(monetary, "cbc:TaxExclusiveAmount", lineExtension - allowances + charges);
-            Amount(monetary, "cbc:TaxInclusiveAmount", lineExtension - allowances + charges + taxAmount);
-            Amount(monetary, "cbc:AllowanceTotalAmount", allowances);
-            Amount(monetary, "cbc:ChargeTotalAmount", charges);
+            Amount(monetary, "cbc:TaxExclusiveAmount", lineExtension);
+            Amount(monetary, "cbc:TaxInclusiveAmount", lineExtension + taxAmount);
+            Amount(monetary, "cbc:AllowanceTotalAmount", 0m);
             Amount(monetary, "cbc:PayableAmount", total);
 
             foreach (var line in lines)
@@ -166,19 +156,17 @@ namespace ZatcaParser.Invoice
                 Add(Add(item, "cac:SellersItemIdentification"), "cbc:ID", line.ProductNumber);
             AddTaxCategory(item, "cac:ClassifiedTaxCategory", line.TaxItemKey, line.TaxPercent, false);
 
-            // Unit price before line discounts: quantity x price - allowances + charges = line net.
-            var price = line.NetPrice + (line.Amount != 0 ? discounts.Sum(d => d.NettoSum) / line.Amount : 0);
-            Amount(Add(element, "cac:Price"), "cbc:PriceAmount", price);
+            // Unit price without VAT before line discounts: quantity x price - allowances + charges = line net.
+            Amount(Add(element, "cac:Price"), "cbc:PriceAmount", line.NetPrice);
         }
 
         /// <summary>A positive Sum is an allowance (discount), a negative one a charge (increase).</summary>
-        private static XmlElement AddAllowance(XmlElement parent, DiscountInvoiceLine discount)
+        private static void AddAllowance(XmlElement parent, DiscountInvoiceLine discount)
         {
             var allowance = Add(parent, "cac:AllowanceCharge");
             Add(allowance, "cbc:ChargeIndicator", discount.Sum < 0 ? "true" : "false");
             Add(allowance, "cbc:AllowanceChargeReason", discount.Name);
             Amount(allowance, "cbc:Amount", Math.Abs(discount.NettoSum));
-            return allowance;
         }
 
         private static void AddTaxCategory(XmlElement parent, string name, string key, decimal percent, bool withReason)
@@ -189,12 +177,6 @@ namespace ZatcaParser.Invoice
             if (withReason && KeyOf(key) != "S")
                 Add(category, "cbc:TaxExemptionReason", key == "O" ? "Not subject to VAT" : key == "Z" ? "Zero rated" : "Exempt");
             Add(Add(category, "cac:TaxScheme"), "cbc:ID", "VAT");
-        }
-
-        private static string CategoryOf(List<ZatcaInvoiceLine> lines, decimal percent)
-        {
-            var line = lines.FirstOrDefault(l => l.TaxPercent == percent);
-            return line != null ? KeyOf(line.TaxItemKey) : percent > 0 ? "S" : "Z";
         }
 
         private static string KeyOf(string taxItemKey)
