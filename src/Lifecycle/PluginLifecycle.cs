@@ -32,7 +32,8 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Lifecycle
             var buildDate = typeof(PluginLifecycle).Assembly.GetCustomAttribute<BuildDateTimeAttribute>()?.BuildDateTime;
             PluginContext.Log.Info($"Zatca CR plug-in built {buildDate:dd.MM.yyyy} started.");
 
-            // Completed orders with sent invoices and sent QR codes older than the retention go.
+            // Completed orders with sent invoices older than the retention go, all but the newest of
+            // them, which the next invoice's hash chain starts from; sent QR codes that old go too.
             var cutoff = DateTime.Now.AddDays(-_settingsService.StoreRetentionDays);
             var deletedOrders = _zatcaStorage.DeleteCompletedAndSentOrders(cutoff);
             _zatcaStorage.DeleteSentAndOldQr(cutoff);

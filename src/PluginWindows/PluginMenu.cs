@@ -1,10 +1,10 @@
-using System;
 using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.ZatcaCashRegSA.DAL;
+using Resto.Front.Api.ZatcaCashRegSA.Resources;
 using ZatcaParser;
 
 namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
@@ -40,19 +40,6 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
 
         private void OnQueue(IViewManager viewManager)
         {
-            // The window lives in a method of its own, so a missing WPF fails inside this try.
-            try
-            {
-                ShowQueue();
-            }
-            catch (Exception e)
-            {
-                PluginContext.Log.Error("Queue window can't be shown", e);
-            }
-        }
-
-        private void ShowQueue()
-        {
             UIDispatcher.ShowWindow<QueueView, QueueMvcProperties, object>(new QueueMvcProperties
             {
                 Context = _zatcaStorage,
@@ -64,7 +51,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
         private void OnResetStopRetry(IViewManager viewManager)
         {
             var count = _zatcaStorage.ResetStopRetry();
-            viewManager.ShowOkPopup("Zatca CR", $"{count} order(s) will be sent to ZATCA again.");
+            viewManager.ShowOkPopup("Zatca CR", string.Format(Language.ResetStopRetrySuccess, count));
         }
     }
 }

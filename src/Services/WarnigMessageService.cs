@@ -179,24 +179,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services
                 messageBuilder.AppendLine(string.Format(Language.EInvoiceQueueWarning, queueLengthEI));
         }
 
-        /// <summary>
-        /// The window opens in a method of its own, so a missing WPF fails inside this try and the
-        /// warning reaches the cashier as a host error message instead.
-        /// </summary>
         private static void ShowWarningWindow(string message)
-        {
-            try
-            {
-                OpenWarningWindow(message);
-            }
-            catch (Exception ex)
-            {
-                PluginLog.DebugError(PluginContext.Log, "Warning window can't be shown", ex);
-                PluginContext.Operations.AddErrorMessage(message, Language.WarningWindowTitle, TimeSpan.FromSeconds(30));
-            }
-        }
-
-        private static void OpenWarningWindow(string message)
         {
             UIDispatcher.ShowWindow<WarningMessageView, WarningMessageArgs, object>(
                 new WarningMessageArgs

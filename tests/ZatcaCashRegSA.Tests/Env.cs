@@ -34,7 +34,8 @@ namespace ZatcaCashRegSA.Tests
 
         static Env()
         {
-            Servers.Start(5071, 5072);
+            var settings = SettingsService.Load();
+            Servers.Start(new Uri(settings.ZatcaUrl).Port, new Uri(settings.EInvoiceUrl).Port);
         }
 
         /// <summary>The shipped settings and an empty store.</summary>

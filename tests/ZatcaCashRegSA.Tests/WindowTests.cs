@@ -1,10 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using FrontHost;
+using Resto.Front.Api;
 using Resto.Front.Api.ZatcaCashRegSA.DAL;
 using Resto.Front.Api.ZatcaCashRegSA.PluginWindows;
 using Resto.Front.Api.ZatcaCashRegSA.Processors;
-using Resto.Front.Api.ZatcaCashRegSA.Resources;
 using Resto.Front.Api.ZatcaCashRegSA.Services;
 using Resto.Front.Api.ZatcaCashRegSA.Services.SettingsHangling;
 using Xunit;
@@ -12,7 +15,7 @@ using Xunit;
 namespace ZatcaCashRegSA.Tests
 {
     /// <summary>
-    /// What the plug-in's windows show: the queue and the warnings (as host messages, without WPF).
+    /// What the plug-in's windows show: the queue's rows, and when the warning window is attempted.
     /// </summary>
     public class WindowTests
     {
@@ -36,38 +39,50 @@ namespace ZatcaCashRegSA.Tests
         }
 
         [Fact]
-        public void Warnings_ListEachProblem_NothingWhenAllIsWell()
+        public void Warnings_AttemptTheWindowForEachProblem_NothingWhenAllIsWell()
         {
-            var output = new StringWriter();
-            var services = Env.Services(output);
+            var services = Env.Services();
+            var log = new StringWriter();
+            PluginContext.Log = new HostLog(TextWriter.Synchronized(log), false);
             var warnings = services.Hosted<WarnigMessageService>();
             var settings = services.Get<SettingsService>();
-            string Check()
+            // Where WPF can't load, the window's attempt fails the pass.
+            bool Attempted()
             {
-                output.GetStringBuilder().Clear();
-                warnings.Pass();
-                return output.ToString();
+                try { warnings.Pass(); }
+                catch (TargetInvocationException e) when (e.InnerException is FileNotFoundException) { return true; }
+                return false;
             }
 
-            Assert.Equal("", Check());
+            Assert.False(Attempted());
 
             services.Hosted<ZatcaChequeTaskProcessor>().Print(Env.Cheque());
+            settings.QueueLengthThreshold = 1;
+            Assert.False(Attempted());
             settings.QueueLengthThreshold = 0;
+            Assert.True(Attempted());
+            settings.QueueLengthThreshold = 1;
             settings.FailedOrdersThreshold = 1;
             settings.FailedOrdersWindowMin = -1;
-            var backlog = Check();
-            Assert.Contains(string.Format(Language.ZatcaQueueWarning, 1), backlog);
-            Assert.Contains(string.Format(Language.ZatcaFailWarning, 1, -1), backlog);
+            Assert.True(Attempted());
+            settings.FailedOrdersThreshold = 2;
+            Assert.False(Attempted());
 
+            var vatNumber = settings.VatNumber;
             settings.VatNumber = "123";
+            Assert.True(Attempted());
+            settings.VatNumber = vatNumber;
             settings.CertificatesFile = "missing.json";
-            var critical = Check();
-            Assert.Contains(Language.InvalidConfigWarning, critical);
-            Assert.Contains(Language.CertificatesMissingWarning, critical);
-            Assert.DoesNotContain(string.Format(Language.ZatcaQueueWarning, 1), critical);
+            Assert.True(Attempted());
 
             settings.EnableWarningMessage = false;
-            Assert.Equal("", Check());
+            Assert.False(Attempted());
+
+            // The loop logs the failed attempt.
+            settings.EnableWarningMessage = true;
+            warnings.StartAsync(CancellationToken.None);
+            Assert.True(Env.Wait(() => log.ToString().Contains("ERROR Could not load file or assembly 'PresentationFramework")));
+            warnings.StopAsync(CancellationToken.None);
         }
     }
 }

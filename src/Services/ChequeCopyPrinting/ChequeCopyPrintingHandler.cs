@@ -104,14 +104,6 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ChequeCopyPrinting
             return element;
         }
 
-        /// <summary>
-        /// Leaving the screen drops the selected past order, so the next document gets no QR.
-        /// </summary>
-        private void OnScreenChanged(ScreenChangedArgs args)
-        {
-            CurrentOrderId = null;
-        }
-
         private void ShowError(string message)
         {
             PluginContext.Operations.AddErrorMessage(message, "Zatca CR", ErrorMessageTimeout);
