@@ -30,7 +30,10 @@ namespace ZatcaCashRegSA.Tests
             {
                 Assert.True(Env.Wait(() => Env.Servers.ReportedInvoices.ContainsKey(id) && Env.Servers.Orders.ContainsKey(id) && Env.Servers.QrCodes.ContainsKey(id)));
                 Assert.Equal("success", (string)Env.Servers.Orders[id]["status"]);
-                Assert.Equal("success", (string)Env.Servers.TerminalStatuses[SettingsService.Current.TerminalId]["plugin_status"]);
+                var status = Env.Servers.TerminalStatuses[SettingsService.Current.TerminalId];
+                Assert.Equal("success", (string)status["plugin_status"]);
+                // The certificate's expiry, not its issue date, goes out.
+                Assert.True((DateTime)status["fiscalization_token_expires"] > DateTime.Now);
                 Assert.Equal(0, new ZatcaStorage().CountNotFinishedOrders());
             }
         }

@@ -260,10 +260,10 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.BackgroundSender
             }
 
             // A readable body with NOT_REPORTED is a failure even without an error object. The
-            // comparison ignores case.
+            // comparison ignores case. Without validation results, the status is the message.
             if (string.Equals(result.ReportingStatus, "NOT_REPORTED", StringComparison.InvariantCultureIgnoreCase))
             {
-                var error_messages = result.ValidationResults.ErrorMessages.Select(x => x.Message);
+                var error_messages = result.ValidationResults?.ErrorMessages?.Select(x => x.Message) ?? new[] { result.ReportingStatus };
                 throw new Exception(string.Join("\n", error_messages));
             }
         }

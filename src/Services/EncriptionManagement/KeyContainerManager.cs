@@ -10,7 +10,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.EncriptionManagement
     public interface IKeyContainerManager
     {
         ZatcaCertificates Certificates { get; }
-        DateTime GetIssueDateCertificate(string certificate);
+        DateTime GetExpirationDateCertificate(string certificate);
     }
 
     internal class KeyContainerManager : IKeyContainerManager
@@ -38,7 +38,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.EncriptionManagement
         /// <summary>
         /// The expiry date of a base64 DER X.509 certificate.
         /// </summary>
-        public DateTime GetIssueDateCertificate(string certificate)
+        public DateTime GetExpirationDateCertificate(string certificate)
         {
             return new X509Certificate2(Convert.FromBase64String(certificate)).NotAfter;
         }

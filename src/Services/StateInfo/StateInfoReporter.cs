@@ -31,6 +31,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.StateInfo
         private const int MaxQueuedOrders = 5;
 
         private volatile int _networkErrorCounter;
+        private int _reportedNetworkErrors;
 
         public StateInfoReporter(SettingsService settingsService, ITalrodexEInvoiceClient talrodexEInvoiceClient,
             IKeyContainerManager keyContainerManager, IZatcaStorage zatcaStorage)
@@ -84,8 +85,9 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.StateInfo
         {
             var pluginStatus = BuildPluginStatusData();
             _talrodexEInvoiceClient.SendPluginStatus(pluginStatus);
-            // The count is cleared so each report covers only errors since the previous one.
-            Interlocked.Exchange(ref _networkErrorCounter, 0);
+            // The errors this report counted are taken off, so each report covers only errors since
+            // the previous one, and those added while it was built or sent go into the next.
+            Interlocked.Add(ref _networkErrorCounter, -_reportedNetworkErrors);
         }
 
         public void AddNetworkError()
@@ -119,7 +121,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.StateInfo
         {
             errorMessages = new List<string>();
             // One read of the volatile counter, so the message and the status agree.
-            int networkErrors = _networkErrorCounter;
+            int networkErrors = _reportedNetworkErrors = _networkErrorCounter;
             bool networkOk = networkErrors <= 0;
             if (!networkOk)
             {
@@ -175,7 +177,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.StateInfo
             }
             try
             {
-                return _keyContainerManager.GetIssueDateCertificate(certificate);
+                return _keyContainerManager.GetExpirationDateCertificate(certificate);
             }
             catch (Exception e)
             {

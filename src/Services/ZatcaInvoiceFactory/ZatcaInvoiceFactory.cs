@@ -5,6 +5,7 @@ using Resto.Front.Api.ZatcaCashRegSA.Services.CommonConfig;
 using Resto.Front.Api.ZatcaCashRegSA.Services.Mappers.PaymentTypeMapper;
 using Resto.Front.Api.Exceptions;
 using System.Collections.Generic;
+using System.Linq;
 using ZatcaParser;
 using ZatcaParser.Invoice;
 
@@ -44,9 +45,9 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ZatcaInvoiceFactory
 
             // Cash payments come first, then card payments, in the order the cheque lists them.
             var payments = GetPaymentMeans(chequeTask, notePayment);
-            // The guest name comes from the first sale. "Guest" is used when Sales, that sale or
-            // its GuestName is null.
-            var guestName = chequeTask?.Sales?[0]?.GuestName ?? "Guest";
+            // The guest name comes from the first sale. "Guest" is used when Sales is null or empty,
+            // or that sale's GuestName is null.
+            var guestName = chequeTask?.Sales?.FirstOrDefault()?.GuestName ?? "Guest";
 
             PluginLog.FinishMethod(PluginContext.Log, nameof(GenerateInvoiceData));
 
