@@ -104,10 +104,10 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
 
                         // Result must be a public field, not a property. A value of the wrong type
                         // throws on the cast, is logged below, and null is returned.
-                        var property = wind?.GetType()?.GetField("Result");
-                        if (property != null)
+                        var resultField = wind?.GetType()?.GetField("Result");
+                        if (resultField != null)
                         {
-                            result = (TResult)property.GetValue(wind);
+                            result = (TResult)resultField.GetValue(wind);
                             if (result == null)
                             {
                                 PluginContext.Log.Warn($"ShowWindow.TWindow :: Result TResult  is null.");

@@ -263,8 +263,8 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.BackgroundSender
             // comparison ignores case. Without validation results, the status is the message.
             if (string.Equals(result.ReportingStatus, "NOT_REPORTED", StringComparison.InvariantCultureIgnoreCase))
             {
-                var error_messages = result.ValidationResults?.ErrorMessages?.Select(x => x.Message) ?? new[] { result.ReportingStatus };
-                throw new Exception(string.Join("\n", error_messages));
+                var errorMessages = result.ValidationResults?.ErrorMessages?.Select(x => x.Message) ?? new[] { result.ReportingStatus };
+                throw new Exception(string.Join("\n", errorMessages));
             }
         }
 

@@ -33,11 +33,11 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ChequeCopyPrinting
         {
             _subscriptions.Add(PluginContext.Operations.RegisterBeforeFormatDocumentHandler(OnBeforeFormatDocument));
             _subscriptions.Add(PluginContext.Operations.AddButtonToPastOrderScreen("Add QR to receipt",
-            propa =>
+            callbackParams =>
             {
                 // Only the order id from the second tuple item is kept; the QR is looked up later,
                 // when a document is formatted.
-                CurrentOrderId = propa.Item2.OrderId;
+                CurrentOrderId = callbackParams.Item2.OrderId;
             }, null));
             _subscriptions.Add(PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged));
             return Task.CompletedTask;

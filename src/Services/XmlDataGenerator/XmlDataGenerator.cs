@@ -17,11 +17,11 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.XmlDataGenerator
         /// Read once in the constructor. This instance keeps using that reference for signing and
         /// headers.
         /// </summary>
-        private ZatcaCertificates _certtificates;
+        private ZatcaCertificates _certificates;
 
         public XmlDataGenerator(IKeyContainerManager keyContainerManager)
         {
-            _certtificates = keyContainerManager.Certificates;
+            _certificates = keyContainerManager.Certificates;
         }
 
         public XmlData GenerateXmlData(InvoiceData invoiceData, ChequeTask chequeTask, DateTime issuedDateTime, string previousInvoiceHash)
@@ -46,7 +46,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.XmlDataGenerator
             PluginLog.DebugInfo(PluginContext.Log, nameof(ZatcaSignClass.SignXml));
             // Signs with the production id and private key. The QR and the signed text both come
             // from this result.
-            var signedDocument = ZatcaSignClass.SignXml(documentXml, _certtificates.ZatcaProdId, _certtificates.ZatcaPrivateKey);
+            var signedDocument = ZatcaSignClass.SignXml(documentXml, _certificates.ZatcaProdId, _certificates.ZatcaPrivateKey);
 
             PluginLog.DebugInfo(PluginContext.Log, "QrValidate");
             ZatcaSignClass.ValidateQr(signedDocument);
@@ -70,7 +70,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.XmlDataGenerator
         private Dictionary<string, string> GetHeaders()
         {
             // Builds a Basic credential of the form Base64(Base64(ProdId) + ":" + ProdIdPwd).
-            var encodedUsername = ZatcaExtensions.Base64Encode(ZatcaExtensions.Base64Encode(_certtificates.ZatcaProdId) + ":" + _certtificates.ZatcaProdIdPwd);
+            var encodedUsername = ZatcaExtensions.Base64Encode(ZatcaExtensions.Base64Encode(_certificates.ZatcaProdId) + ":" + _certificates.ZatcaProdIdPwd);
             var headers = new Dictionary<string, string>
             {
                 {"Authorization", "Basic " + encodedUsername},
