@@ -59,20 +59,20 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
 
         private void RefreshDb()
         {
-            // Each stored ChequeTask is deserialized and cast to BillTask. A task of another type
-            // throws, and the whole refresh fails. A cancellation or refund is shown as REFUND,
-            // and rows are sorted by order number.
+            // Each stored ChequeTask is deserialized. One that can't be read throws, and the whole
+            // refresh fails. A cancellation or refund is shown as REFUND, and rows are sorted by
+            // order number.
             var orders = _props.Context.GetNotFinishedOrders()
                         .ToList()
-                        .Select(s =>
+                        .Select(order =>
                         {
-                            var i = s.ChequeTask.FromJsonBinary<Resto.Front.Api.Data.Device.Tasks.ChequeTask>();
+                            var chequeTask = order.ChequeTask.FromJsonBinary<Resto.Front.Api.Data.Device.Tasks.ChequeTask>();
                             return new OrderViewData
                             {
-                                DateTime = i.OperationTime,
-                                OrderNumber = i.OrderNumber,
-                                OrderType = (i.IsCancellation || i.IsRefund) ? "REFUND" : "SALE",
-                                ResultSum = ((Resto.Front.Api.Data.Device.Tasks.BillTask)i).ResultSum
+                                DateTime = chequeTask.OperationTime,
+                                OrderNumber = chequeTask.OrderNumber,
+                                OrderType = (chequeTask.IsCancellation || chequeTask.IsRefund) ? "REFUND" : "SALE",
+                                ResultSum = chequeTask.ResultSum
                             };
                         })
                         .OrderBy(s => s.OrderNumber)
