@@ -66,7 +66,6 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
             where TResult : class
         {
             var source = new CancellationTokenSource();
-            var token = source.Token;
             TWindow wind = null;
             TResult result = null;
             PluginContext.Log.Info("ShowWindow.TWindow :: External screen opened.");

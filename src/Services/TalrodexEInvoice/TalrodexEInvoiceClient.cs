@@ -148,8 +148,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.TalrodexEInvoice
             {
                 var contentStr = JsonConvert.SerializeObject(content);
                 PluginLog.DebugInfo(PluginContext.Log, "Content: " + contentStr);
-                HttpContent httpContent = new StringContent(contentStr, Encoding.UTF8, mediaType);
-                request.Content = httpContent;
+                request.Content = new StringContent(contentStr, Encoding.UTF8, mediaType);
             }
 
             request.Headers.Add("Request-Id", Guid.NewGuid().ToString());
@@ -264,7 +263,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.TalrodexEInvoice
             // Net sales and VAT are 0 when invoice data is missing. Refunds and cancellations are
             // both sent as "refund". Fiscal data is filled only on success. CreatedAt is converted
             // to UTC, while ZatcaTime is passed as stored on the order.
-            var menaServiceRequestOrder = new MenaServiceRequestOrder
+            return new MenaServiceRequestOrder
             {
                 ExternalId = chequeTask.OrderId.ToString(),
                 Status = isSuccess ? MenaServiceRequestOrderStatus.Success : MenaServiceRequestOrderStatus.Failed,
@@ -291,7 +290,6 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.TalrodexEInvoice
                 AccountingDay = shiftData?.Date,
                 Email = chequeTask.OfdEmail
             };
-            return menaServiceRequestOrder;
         }
     }
 }

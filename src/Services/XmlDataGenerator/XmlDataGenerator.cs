@@ -71,14 +71,12 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.XmlDataGenerator
         {
             // Builds a Basic credential of the form Base64(Base64(ProdId) + ":" + ProdIdPwd).
             var encodedUsername = ZatcaExtensions.Base64Encode(ZatcaExtensions.Base64Encode(_certificates.ZatcaProdId) + ":" + _certificates.ZatcaProdIdPwd);
-            var headers = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 {"Authorization", "Basic " + encodedUsername},
                 {"Accept-Version", "V2"},
                 {"accept-language", "en"},
             };
-
-            return headers;
         }
 
         private static string GetQrFromSignedDocument(XmlDocument signedDocument)

@@ -38,11 +38,6 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ZatcaInvoiceFactory
                 var nettoResultSum = resultSum / (1 + (taxPercent / 100));
                 var nettoPrice = price / (1 + (taxPercent / 100));
 
-                var productName = sale.Name;
-                var productNumber = sale.Code;
-                // Every line uses the same unit code, whatever the product.
-                var measuringName = "EA";
-
                 var discounts = GetDiscounts(sale, taxPercent);
 
                 var line = new ZatcaInvoiceLine()
@@ -53,12 +48,13 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ZatcaInvoiceFactory
                     NettoResultSum = nettoResultSum,
                     TaxResultSum = resultSum - nettoResultSum,
                     TaxPercent = taxPercent,
-                    ProductName = productName,
-                    ProductNumber = productNumber,
+                    ProductName = sale.Name,
+                    ProductNumber = sale.Code,
                     Price = price,
                     NetPrice = nettoPrice,
                     TaxPrice = price - nettoPrice,
-                    MeasuringName = measuringName,
+                    // Every line uses the same unit code, whatever the product.
+                    MeasuringName = "EA",
                     Discounts = discounts,
                     TaxItemTotalVat = taxItem.TotalVat,
                     TaxItemKey = taxItem.Key

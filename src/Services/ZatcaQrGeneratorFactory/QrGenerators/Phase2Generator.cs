@@ -35,7 +35,6 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ZatcaQrGeneratorFactory.QrGene
         {
             var previousInvoiceHash = _zatcaStorage.GetLastOrderHash();
             var xmlData = _xmlDataGenerator.GenerateXmlData(invoiceData, chequeTask, issuedAt, previousInvoiceHash);
-            var qrString = xmlData.ZatcaQr;
 
             // Nothing is recorded if building or signing throws above. If writing the file below
             // fails, the record is already stored.
@@ -44,7 +43,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ZatcaQrGeneratorFactory.QrGene
             if (_settingsService.SaveXml)
                 File.WriteAllText(_zatcaStorage.QRFileName(chequeTask), xmlData.SignedDocument);
 
-            return qrString;
+            return xmlData.ZatcaQr;
         }
     }
 }
