@@ -176,12 +176,12 @@ namespace Resto.Front.Api.ZatcaCashRegSA.DAL
             {
                 // The passed order is detached, so it is reloaded by Id to track changes in this
                 // context.
-                var newOrder = db.Orders.Include(o => o.Invoice).Where(o => o.Id == order.Id).FirstOrDefault();
-                if (newOrder.Invoice == null)
+                var trackedOrder = db.Orders.Include(o => o.Invoice).Where(o => o.Id == order.Id).FirstOrDefault();
+                if (trackedOrder.Invoice == null)
                 {
-                    newOrder.Invoice = new EInvoice()
+                    trackedOrder.Invoice = new EInvoice()
                     {
-                        Order = newOrder,
+                        Order = trackedOrder,
                         IsSent = false,
                         ValidationStatus = validationStatus,
                         RequestData = invoiceData
@@ -189,8 +189,8 @@ namespace Resto.Front.Api.ZatcaCashRegSA.DAL
                 }
                 else
                 {
-                    newOrder.Invoice.ValidationStatus = validationStatus;
-                    newOrder.Invoice.RequestData = invoiceData;
+                    trackedOrder.Invoice.ValidationStatus = validationStatus;
+                    trackedOrder.Invoice.RequestData = invoiceData;
                 }
                 db.SaveChanges();
                 PluginContext.Log.FinishMethod();

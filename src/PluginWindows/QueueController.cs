@@ -30,7 +30,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
         [ObservableProperty]
         private ObservableCollection<OrderViewData> _orders = new ObservableCollection<OrderViewData>();
 
-        private readonly CancellationTokenSource ct = new CancellationTokenSource();
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         public QueueController()
         {
@@ -86,7 +86,7 @@ namespace Resto.Front.Api.ZatcaCashRegSA.PluginWindows
         private void Exit()
         {
             // Cancels the token first, then asks the view to close.
-            ct.Cancel();
+            _cts.Cancel();
             RaiseCloseRequest();
 
         }

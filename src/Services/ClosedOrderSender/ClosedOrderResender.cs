@@ -207,17 +207,17 @@ namespace Resto.Front.Api.ZatcaCashRegSA.Services.ClosedOrderSender
         /// </summary>
         private bool CheckDbSize(IViewManager viewManager)
         {
-            var dbSizeState = _dbSizeHandler.CheckDBSizeState(out var fileState);
+            var dbSizeState = _dbSizeHandler.CheckDBSizeState(out var dbState);
 
             switch (dbSizeState)
             {
                 case DbSizeState.Warning:
-                    PluginContext.Log.DebugInfo($"DB size ({fileState.SizeInMB:F1}/{fileState.MaxSizeInMB:F1} MB) is in warning state.");
-                    viewManager.ShowOkPopup("Zatca CR", string.Format(Language.DBSizeWarningMessage, fileState.LimitInPercent.ToString("F1")), null);
+                    PluginContext.Log.DebugInfo($"DB size ({dbState.SizeInMB:F1}/{dbState.MaxSizeInMB:F1} MB) is in warning state.");
+                    viewManager.ShowOkPopup("Zatca CR", string.Format(Language.DBSizeWarningMessage, dbState.LimitInPercent.ToString("F1")), null);
                     break;
                 case DbSizeState.OverLimit:
-                    PluginContext.Log.DebugInfo($"DB size ({fileState.SizeInMB:F1}/{fileState.MaxSizeInMB:F1} MB) is over limit.");
-                    viewManager.ShowErrorPopup(string.Format(Language.DBSizeOverLimitMessage, fileState.SizeInMB.ToString("F1"), fileState.MaxSizeInMB.ToString("F1")), null);
+                    PluginContext.Log.DebugInfo($"DB size ({dbState.SizeInMB:F1}/{dbState.MaxSizeInMB:F1} MB) is over limit.");
+                    viewManager.ShowErrorPopup(string.Format(Language.DBSizeOverLimitMessage, dbState.SizeInMB.ToString("F1"), dbState.MaxSizeInMB.ToString("F1")), null);
                     return false;
             }
 
